@@ -101,7 +101,7 @@ namespace ShareMem
                     blnAlreadyExist = false;
                 hnd_viewsharemem = MapViewOfFile(hnd_sharmem, 0x0002 | 0x0004, 0, 0, ((uint)(lngSize)));
                 hnd_pritr = hnd_viewsharemem;
-                hnd_startpritr = (System.IntPtr)(hnd_viewsharemem.GetHashCode() + intHandleLength);
+                hnd_startpritr = hnd_viewsharemem + intHandleLength;
                 if (hnd_viewsharemem == (System.IntPtr)(0))
                 {
                     blnRead = false;
@@ -291,7 +291,7 @@ namespace ShareMem
             }
 
             // Appends go directly after the data already written, which starts at byte 50.
-            hnd_pritr = (IntPtr)(hnd_viewsharemem.GetHashCode() + intWriteLen + intHandleLength);
+            hnd_pritr = hnd_viewsharemem + intWriteLen + intHandleLength;
             Marshal.Copy(bytData, 0, hnd_pritr, lngSize);
 
             intWriteLen += lngSize;
