@@ -80,12 +80,14 @@ namespace ShareMem
                 // the low 32 bits carry it all.
                 hnd_sharmem = CreateFileMapping(((int)(-1)), (System.IntPtr)0, 0x04, 0, ((uint)(lngSize)), strName);
                 // 183 is ERROR_ALREADY_EXISTS. Another process created this name first, so the
-                // existing mapping is opened with read and write access (0x0006) and its header is
-                // kept.
+                // existing mapping is opened with read and write access (0x0006), the handle from
+                // CreateFileMapping is closed, and the header is kept.
                 if (GetLastError() == 183)
                 {
                     blnAlreadyExist = true;
+                    IntPtr hnd_created = hnd_sharmem;
                     hnd_sharmem = OpenFileMapping(0x0006, false, strName);
+                    CloseHandle(hnd_created);
                 }
                 if (hnd_sharmem == (System.IntPtr)(0))
                 {
@@ -93,9 +95,9 @@ namespace ShareMem
                     blnRead = false;
                     return 2;
                 } //End If
-                // The last error now reflects the most recent call, either CreateFileMapping or
-                // OpenFileMapping, so the flag is taken again from it.
-                if (GetLastError() == 183)
+                // The flag is taken from CreateFileMapping's last error; OpenFileMapping need not
+                // keep 183, so a region found there stays joined.
+                if (blnAlreadyExist || GetLastError() == 183)
                     blnAlreadyExist = true;
                 else
                     blnAlreadyExist = false;
@@ -135,6 +137,9 @@ namespace ShareMem
                 // missing Init.
                 UnmapViewOfFile(hnd_viewsharemem);
                 CloseHandle(hnd_sharmem);
+                objSemaphore.Close();
+                objSemaphoreLen.Close();
+                objBufferMutex.Close();
             }
         }
 
@@ -276,29 +281,34 @@ namespace ShareMem
             // Holding this lock from reading the length until the header is rewritten keeps
             // concurrent appenders from claiming the same offset.
             objSemaphoreLen.WaitOne();
-            ReadLengthAndCount();
-            // The whole append must fit after the header. For example, with length 100 and lngSize
-            // 20 the data goes to offset 150 and needs 170 bytes of region.
-            if (intWriteLen < 0 || lngSize < 0 || ((Int64)intWriteLen + lngSize + intHandleLength) > lngMaxSize)
+            try
             {
-                objSemaphoreLen.Release();
-                return 2;
+                ReadLengthAndCount();
+                // The whole append must fit after the header. For example, with length 100 and lngSize
+                // 20 the data goes to offset 150 and needs 170 bytes of region.
+                if (intWriteLen < 0 || lngSize < 0 || ((Int64)intWriteLen + lngSize + intHandleLength) > lngMaxSize)
+                {
+                    return 2;
+                }
+                if (!blnRead)
+                {
+                    return 1;
+                }
+
+                // Appends go directly after the data already written, which starts at byte 50.
+                hnd_pritr = hnd_viewsharemem + intWriteLen + intHandleLength;
+                Marshal.Copy(bytData, 0, hnd_pritr, lngSize);
+
+                intWriteLen += lngSize;
+                intWriteCount++;
+
+                WriteLengthAndCount(intWriteLen, intWriteCount);
             }
-            if (!blnRead)
+            finally
             {
+                // Released on every return and on an exception, so later writers never wait forever.
                 objSemaphoreLen.Release();
-                return 1;
             }
-
-            // Appends go directly after the data already written, which starts at byte 50.
-            hnd_pritr = hnd_viewsharemem + intWriteLen + intHandleLength;
-            Marshal.Copy(bytData, 0, hnd_pritr, lngSize);
-
-            intWriteLen += lngSize;
-            intWriteCount++;
-
-            WriteLengthAndCount(intWriteLen, intWriteCount);
-            objSemaphoreLen.Release();
 
             return 0;
         }
@@ -331,7 +341,8 @@ namespace ShareMem
             }
 
             // A new byte array is all zeros, so copying it over the header and the used data
-            // blanks both. Bytes beyond the written length are not touched.
+            // blanks both, and the header gets "0~0" in the same copy, so a reader never finds it
+            // empty. Bytes beyond the written length are not touched.
             bytData = new byte[50 + intWriteLen];
 
             int intCounter = 0;
@@ -340,6 +351,7 @@ namespace ShareMem
                 bytData[intCounter] = 0;
                 intCounter++;
             }
+            Encoding.Unicode.GetBytes("0~0").CopyTo(bytData, 0);
 
             Marshal.Copy(bytData, 0, hnd_viewsharemem, 50 + intWriteLen);
 
@@ -349,7 +361,7 @@ namespace ShareMem
 
             intWriteCount = 0;
 
-            // Writes "0~0" so that later reads parse a valid header rather than an empty one.
+            // Writes "0~0" once more, under the header lock.
             WriteLengthAndCount(0, 0);
 
             return 0;

@@ -1,4 +1,7 @@
+using System;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ShareMem.Tests
@@ -69,6 +72,32 @@ namespace ShareMem.Tests
         }
 
         [Fact]
+        public async Task ClearKeepsTheHeaderReadableForAnotherReader()
+        {
+            ShareMem objFirst = new ShareMem();
+            ShareMem objSecond = new ShareMem();
+            objFirst.Init("ShareMemTests.ClearWhileRead", 0);
+            objSecond.Init("ShareMemTests.ClearWhileRead", 0);
+            Write(objFirst, new string('x', 4 * 1024 * 1024));
+            bool blnDone = false;
+            ManualResetEventSlim objStarted = new ManualResetEventSlim();
+            Task objReader = Task.Run(() =>
+            {
+                while (!Volatile.Read(ref blnDone))
+                {
+                    objSecond.GetLength();
+                    objStarted.Set();
+                }
+            });
+            objStarted.Wait();
+            Assert.Equal(0, objFirst.Clear());
+            Volatile.Write(ref blnDone, true);
+            await objReader;
+            objSecond.Close();
+            objFirst.Close();
+        }
+
+        [Fact]
         public void CloseOfTheLastHandleStartsTheRegionAfresh()
         {
             ShareMem objFirst = new ShareMem();
@@ -127,6 +156,17 @@ namespace ShareMem.Tests
             Assert.Equal(0, Write(objShareMem, "0123456789"));
             Assert.Equal(2, Write(objShareMem, "x"));
             Assert.Equal(10, objShareMem.GetLength());
+            objShareMem.Close();
+        }
+
+        [Fact(Timeout = 5000)]
+        public async Task WriteOfMoreThanTheArrayThrowsAndFreesTheLock()
+        {
+            ShareMem objShareMem = new ShareMem();
+            objShareMem.Init("ShareMemTests.WriteThrows", 1024);
+            Assert.ThrowsAny<ArgumentException>(() => objShareMem.Write(new byte[1], 2));
+            Assert.Equal(0, await Task.Run(() => Write(objShareMem, "data")));
+            Assert.Equal(4, objShareMem.GetLength());
             objShareMem.Close();
         }
 
