@@ -78,7 +78,7 @@ namespace ShareMem
                 // A handle of -1 backs the mapping with the system paging file rather than a disk
                 // file, and 0x04 requests read/write pages. The size is capped at 8 MB above, so
                 // the low 32 bits carry it all.
-                hnd_sharmem = CreateFileMapping(((int)(-1)), (System.IntPtr)0, 0x04, 0, ((uint)(lngSize)), strName);
+                hnd_sharmem = CreateFileMapping(-1, IntPtr.Zero, 0x04, 0, (uint)lngSize, strName);
                 // 183 is ERROR_ALREADY_EXISTS. Another process created this name first, so the
                 // existing mapping is opened with read and write access (0x0006), the handle from
                 // CreateFileMapping is closed, and the header is kept.
@@ -89,7 +89,7 @@ namespace ShareMem
                     hnd_sharmem = OpenFileMapping(0x0006, false, strName);
                     CloseHandle(hnd_created);
                 }
-                if (hnd_sharmem == (System.IntPtr)(0))
+                if (hnd_sharmem == IntPtr.Zero)
                 {
                     blnAlreadyExist = false;
                     blnRead = false;
@@ -101,10 +101,10 @@ namespace ShareMem
                     blnAlreadyExist = true;
                 else
                     blnAlreadyExist = false;
-                hnd_viewsharemem = MapViewOfFile(hnd_sharmem, 0x0002 | 0x0004, 0, 0, ((uint)(lngSize)));
+                hnd_viewsharemem = MapViewOfFile(hnd_sharmem, 0x0002 | 0x0004, 0, 0, (uint)lngSize);
                 hnd_pritr = hnd_viewsharemem;
                 hnd_startpritr = hnd_viewsharemem + intHandleLength;
-                if (hnd_viewsharemem == (System.IntPtr)(0))
+                if (hnd_viewsharemem == IntPtr.Zero)
                 {
                     blnRead = false;
                     CloseHandle(hnd_sharmem);
@@ -153,11 +153,11 @@ namespace ShareMem
             {
                 // Every process shares these named semaphores. The first caller creates them, and
                 // later callers open the same ones so that locking spans processes.
-                objSemaphore = (Semaphore)Semaphore.OpenExisting(ShareMemCtlInfo.strShareMemAcessMutexName);
-                objSemaphoreLen = (Semaphore)Semaphore.OpenExisting(ShareMemCtlInfo.strShareMemControlMutexName);
-                objBufferMutex = (Semaphore)Semaphore.OpenExisting(ShareMemCtlInfo.strSharMemAvailBufferMutexName);
+                objSemaphore = Semaphore.OpenExisting(ShareMemCtlInfo.strShareMemAcessMutexName);
+                objSemaphoreLen = Semaphore.OpenExisting(ShareMemCtlInfo.strShareMemControlMutexName);
+                objBufferMutex = Semaphore.OpenExisting(ShareMemCtlInfo.strSharMemAvailBufferMutexName);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 // objSemaphoreLen and objBufferMutex start with one free slot and act as locks.
                 // objSemaphore is created with no free slot.
@@ -192,12 +192,12 @@ namespace ShareMem
             string strBuff;
             string[] strSplitData;
             //word type
-            strBuff = System.Text.Encoding.Unicode.GetString(bytTmp).Trim(new char[] { '\0' });
+            strBuff = Encoding.Unicode.GetString(bytTmp).Trim(new char[] { '\0' });
             // A header of all zero bytes trims to an empty string. This split then leaves no
             // second element to parse.
             strSplitData = Regex.Split(strBuff, "~");
-            intWriteLen = System.Convert.ToInt32(strSplitData[0]);
-            intWriteCount = System.Convert.ToInt32(strSplitData[1]);
+            intWriteLen = Convert.ToInt32(strSplitData[0]);
+            intWriteCount = Convert.ToInt32(strSplitData[1]);
             return 0;
         }
 
