@@ -176,13 +176,13 @@ namespace ShareMem
         /// </summary>
         public int ReadLengthAndCount()
         {
-            byte[] bytTmp = new byte[50];
-            if (50 <= lngMaxSize)
+            byte[] bytTmp = new byte[intHandleLength];
+            if (intHandleLength <= lngMaxSize)
             {
                 if (blnRead)
                 {
                     //Read Length And Count In The First 50 Bytes.
-                    Marshal.Copy(hnd_viewsharemem, bytTmp, 0, 50);
+                    Marshal.Copy(hnd_viewsharemem, bytTmp, 0, intHandleLength);
                 }
                 else
                     return 1;
@@ -206,7 +206,7 @@ namespace ShareMem
             // Serializes header writes across processes, so a reader never sees two writers'
             // digits interleaved.
             objBufferMutex.WaitOne();
-            if (50 > lngMaxSize)
+            if (intHandleLength > lngMaxSize)
             {
                 objBufferMutex.Release();
                 return 2;
@@ -329,7 +329,7 @@ namespace ShareMem
 
             ReadLengthAndCount();
 
-            if (intWriteLen < 0 || 50 + (Int64)intWriteLen > lngMaxSize)
+            if (intWriteLen < 0 || intHandleLength + (Int64)intWriteLen > lngMaxSize)
             {
                 return 2;
             }
@@ -343,17 +343,17 @@ namespace ShareMem
             // A new byte array is all zeros, so copying it over the header and the used data
             // blanks both, and the header gets "0~0" in the same copy, so a reader never finds it
             // empty. Bytes beyond the written length are not touched.
-            bytData = new byte[50 + intWriteLen];
+            bytData = new byte[intHandleLength + intWriteLen];
 
             int intCounter = 0;
-            while (intCounter < 50)
+            while (intCounter < intHandleLength)
             {
                 bytData[intCounter] = 0;
                 intCounter++;
             }
             Encoding.Unicode.GetBytes("0~0").CopyTo(bytData, 0);
 
-            Marshal.Copy(bytData, 0, hnd_viewsharemem, 50 + intWriteLen);
+            Marshal.Copy(bytData, 0, hnd_viewsharemem, intHandleLength + intWriteLen);
 
             hnd_pritr = hnd_viewsharemem;
 
