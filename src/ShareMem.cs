@@ -31,8 +31,8 @@ namespace ShareMem
         //------------------------------------------------------------------------
         private IntPtr hnd_sharmem;
         private IntPtr hnd_viewsharemem;
-        private IntPtr hnd_pritr;
-        private IntPtr hnd_startpritr;
+        private IntPtr hnd_writeptr;
+        private IntPtr hnd_startptr;
         private bool blnAlreadyExist = false;
         private bool blnRead = false;
         private Int64 lngMaxSize = 0;
@@ -51,8 +51,8 @@ namespace ShareMem
         {
             hnd_sharmem = IntPtr.Zero;
             hnd_viewsharemem = IntPtr.Zero;
-            hnd_pritr = IntPtr.Zero;
-            hnd_startpritr = IntPtr.Zero;
+            hnd_writeptr = IntPtr.Zero;
+            hnd_startptr = IntPtr.Zero;
         }
 
         /// <summary>
@@ -102,8 +102,8 @@ namespace ShareMem
                 else
                     blnAlreadyExist = false;
                 hnd_viewsharemem = MapViewOfFile(hnd_sharmem, 0x0002 | 0x0004, 0, 0, (uint)lngSize);
-                hnd_pritr = hnd_viewsharemem;
-                hnd_startpritr = hnd_viewsharemem + intHandleLength;
+                hnd_writeptr = hnd_viewsharemem;
+                hnd_startptr = hnd_viewsharemem + intHandleLength;
                 if (hnd_viewsharemem == IntPtr.Zero)
                 {
                     blnRead = false;
@@ -258,7 +258,7 @@ namespace ShareMem
 
             if (blnRead)
             {
-                Marshal.Copy(hnd_startpritr, bytData, 0, intWriteLen);
+                Marshal.Copy(hnd_startptr, bytData, 0, intWriteLen);
             }
             else
                 return 1;
@@ -296,8 +296,8 @@ namespace ShareMem
                 }
 
                 // Appends go directly after the data already written, which starts at byte 50.
-                hnd_pritr = hnd_viewsharemem + intWriteLen + intHandleLength;
-                Marshal.Copy(bytData, 0, hnd_pritr, lngSize);
+                hnd_writeptr = hnd_viewsharemem + intWriteLen + intHandleLength;
+                Marshal.Copy(bytData, 0, hnd_writeptr, lngSize);
 
                 intWriteLen += lngSize;
                 intWriteCount++;
@@ -355,7 +355,7 @@ namespace ShareMem
 
             Marshal.Copy(bytData, 0, hnd_viewsharemem, intHandleLength + intWriteLen);
 
-            hnd_pritr = hnd_viewsharemem;
+            hnd_writeptr = hnd_viewsharemem;
 
             intWriteLen = 0;
 
